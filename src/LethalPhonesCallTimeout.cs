@@ -47,10 +47,10 @@ namespace LethalPhonesCallTimeout
             // provider can be replaced.
             fixedSeconds = Config.Bind("Calls", "FixedSeconds", 45f, new ConfigDescription(
                 "Fixed timeout and fallback when a ringtone cannot be resolved (seconds).",
-                new AcceptableValueRange<float>(0.1f, 3600f)));
+                new AcceptableValueRange<float>(TimeoutPolicy.MinimumSeconds, TimeoutPolicy.MaximumSeconds)));
             maximumRingtoneSeconds = Config.Bind("Calls", "MaximumRingtoneSeconds", 300f, new ConfigDescription(
                 "Upper limit for ringtone-based timeouts (seconds).",
-                new AcceptableValueRange<float>(0.1f, 3600f)));
+                new AcceptableValueRange<float>(TimeoutPolicy.MinimumSeconds, TimeoutPolicy.MaximumSeconds)));
             ringtoneGraceSeconds = Config.Bind("Calls", "RingtoneGraceSeconds", 0f, new ConfigDescription(
                 "Optional extra seconds after the ringtone length to allow for network delay.",
                 new AcceptableValueRange<float>(0f, 10f)));
