@@ -50,7 +50,7 @@ namespace LethalPhonesCallTimeout
                 MethodInfo method = IteratorMoveNext(typeName, "PhoneRingCoroutine", typeof(int));
                 RequireField(method.DeclaringType, "<>4__this");
                 RequireField(method.DeclaringType, "repeats");
-                patcher.Patch(method, prefix: new HarmonyMethod(typeof(CallTimeoutPatches), nameof(NoisePrefix)));
+                patcher.Patch(method, prefix: new HarmonyMethod(typeof(CallTimeoutPatches), nameof(RingPrefix)));
             }
         }
 
@@ -122,7 +122,7 @@ namespace LethalPhonesCallTimeout
         /// Raises the iterator's ring-repeat count so the ringing lasts at least as long as the
         /// timeout. Each repeat is treated as 4 seconds.
         /// </summary>
-        private static void NoisePrefix(object __instance)
+        private static void RingPrefix(object __instance)
         {
             Type iteratorType = __instance.GetType();
             object behavior = RequireField(iteratorType, "<>4__this").GetValue(__instance);
